@@ -40,10 +40,6 @@ namespace L2_Generador
             try
             {
                 if (!Directory.Exists(input)) Directory.CreateDirectory(input);
-                // The version name is the date, so a second run on the same day replaces that
-                // day's whole folder.
-                if (Directory.Exists(outputVersion)) Directory.Delete(outputVersion, true);
-                Directory.CreateDirectory(outputVersion);
 
                 var allFiles = Directory.GetFiles(input, "*.*", SearchOption.AllDirectories);
                 if (allFiles.Length == 0)
@@ -51,6 +47,11 @@ namespace L2_Generador
                     new CustomInputDialog("¡VACÍO!", "La carpeta Input no tiene archivos.", "Agregue archivos y reintente.", true) { Owner = this }.ShowDialog();
                     return;
                 }
+
+                // The version name is the date, so a second run on the same day replaces that
+                // day's whole folder.
+                if (Directory.Exists(outputVersion)) Directory.Delete(outputVersion, true);
+                Directory.CreateDirectory(outputVersion);
 
                 // Both Progress objects are created on the UI thread, so their callbacks run there
                 // even though they are reported from inside Task.Run.
