@@ -176,10 +176,10 @@ namespace L2_Generador
         private void UpdateChangelogManual(string outputRoot, string version, string title, string desc)
         {
             string path = Path.Combine(outputRoot, "changelog.json");
-            // Line breaks become a literal \n, carriage returns are dropped and quotes are
-            // escaped, so the note stays one JSON string.
-            string descEscapada = desc.Replace("\n", "\\n").Replace("\r", "").Replace("\"", "\\\"");
-            string tituloEscapado = (title ?? "").Replace("\"", "\\\"");
+            // Backslashes are doubled, line breaks become a literal \n, carriage returns are dropped
+            // and quotes are escaped, so the title and the note each stay one JSON string.
+            string descEscapada = desc.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "").Replace("\"", "\\\"");
+            string tituloEscapado = (title ?? "").Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "").Replace("\"", "\\\"");
             string newEntry = $"  {{\n" +
                              $"    \"Version\": \"{version}\",\n" +
                              $"    \"Date\": \"{DateTime.Now:dd/MM/yyyy}\",\n" +

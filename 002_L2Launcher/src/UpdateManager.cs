@@ -20,7 +20,7 @@ namespace L2_Launcher
 
                 var updates = new List<UpdateItem>();
                 // Buscamos Version, Date, Title y Description
-                var matches = Regex.Matches(json, "\"Version\":\\s*\"(?<v>.*?)\"|\"Date\":\\s*\"(?<d>.*?)\"|\"Title\":\\s*\"(?<t>.*?)\"|\"Description\":\\s*\"(?<desc>.*?)\"");
+                var matches = Regex.Matches(json, "\"Version\":\\s*\"(?<v>.*?)\"|\"Date\":\\s*\"(?<d>.*?)\"|\"Title\":\\s*\"(?<t>(?:[^\"\\\\]|\\\\.)*)\"|\"Description\":\\s*\"(?<desc>(?:[^\"\\\\]|\\\\.)*)\"");
 
                 UpdateItem current = null;
                 foreach (Match m in matches)
@@ -33,13 +33,16 @@ namespace L2_Launcher
                     else if (current != null)
                     {
                         if (m.Groups["d"].Success) current.Date = m.Groups["d"].Value;
-                        if (m.Groups["t"].Success) current.Title = m.Groups["t"].Value;
-                        if (m.Groups["desc"].Success) current.Description = m.Groups["desc"].Value.Replace("\\n", "\n");
+                        if (m.Groups["t"].Success) current.Title = Desescapar(m.Groups["t"].Value);
+                        if (m.Groups["desc"].Success) current.Description = Desescapar(m.Groups["desc"].Value);
                     }
                 }
                 return updates;
             }
         }
+
+        // Solo las secuencias de escape de JSON; una barra invertida suelta queda como está
+        private static string Desescapar(string s) => Regex.Replace(s, "\\\\(?:u[0-9a-fA-F]{4}|[\\\\\"/bfnrt])", m => Regex.Unescape(m.Value));
 
         public async Task<List<FileUpdateTask>> BuildDownloadQueue(List<UpdateItem> parches)
         {
