@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Security.Cryptography;
@@ -195,6 +196,8 @@ namespace L2_Generador
                 if (existingContent.StartsWith("[") && existingContent.EndsWith("]"))
                 {
                     string inner = existingContent.Substring(1, existingContent.Length - 2).Trim();
+                    // A second run on the same day replaces that version's entry, as it replaces its folder.
+                    inner = Regex.Replace(inner, @"\{\s*""Version"":\s*""" + Regex.Escape(version) + @"""(?:[^""{}]|""(?:[^""\\]|\\.)*"")*\}\s*,?\s*", "").Trim().TrimEnd(',');
                     // When the array is empty, no comma is added, so the result is "[ entry ]".
                     File.WriteAllText(path, $"[\n{newEntry}{(string.IsNullOrEmpty(inner) ? "" : ",\n" + inner)}\n]");
                     return;
