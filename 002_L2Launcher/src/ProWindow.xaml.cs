@@ -47,7 +47,7 @@ namespace L2_Launcher
                 _updates = await _manager.FetchChangelogAsync();
                 UpdateHistoryList.ItemsSource = _updates;
             }
-            catch { lblInfo.Text = this.TryFindResource("msg_Offline")?.ToString() ?? "OFFLINE"; }
+            catch { _updates = null; lblInfo.Text = this.TryFindResource("msg_Offline")?.ToString() ?? "OFFLINE"; }
         }
 
         private async Task StartUpdate()
@@ -56,6 +56,8 @@ namespace L2_Launcher
             {
                 btnPlay.IsEnabled = false;
                 lblInfo.Text = this.TryFindResource("msg_Searching")?.ToString() ?? "Verificando archivos...";
+                // Sin changelog no hay nada que verificar: no se informa el cliente como actualizado
+                if (_updates == null) throw new WebException(this.TryFindResource("msg_Offline")?.ToString() ?? "OFFLINE");
 
                 // Trabajo pesado en segundo plano
                 List<FileUpdateTask> cola = await Task.Run(async () => {
