@@ -136,7 +136,8 @@ namespace L2_Launcher
             else MessageBox.Show("No se encontró system/l2.exe");
         }
 
-        private async void BtnCheck_Click(object sender, RoutedEventArgs e) { await StartUpdate(); }
+        // JUGAR está desactivado mientras StartUpdate trabaja: no se lanza una segunda verificación
+        private async void BtnCheck_Click(object sender, RoutedEventArgs e) { if (btnPlay.IsEnabled) await StartUpdate(); }
         private void Lang_Click(object sender, RoutedEventArgs e)
         {
             var btn = sender as Button;
