@@ -133,7 +133,7 @@ namespace L2_Launcher
 
         private void BtnPlay_Click(object sender, RoutedEventArgs e)
         {
-            string exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "system/l2.exe");
+            string exePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Config.ExecutablePath);
             if (File.Exists(exePath))
             {
                 Process.Start(new ProcessStartInfo(exePath) { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(exePath) });
