@@ -179,8 +179,9 @@ namespace L2_Generador
             string path = Path.Combine(outputRoot, "changelog.json");
             // Backslashes are doubled, line breaks become a literal \n, carriage returns are dropped
             // and quotes are escaped, so the title and the note each stay one JSON string.
-            string descEscapada = desc.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "").Replace("\"", "\\\"");
-            string tituloEscapado = (title ?? "").Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "").Replace("\"", "\\\"");
+            string Escapar(string s) => s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "").Replace("\"", "\\\"");
+            string descEscapada = Escapar(desc);
+            string tituloEscapado = Escapar(title ?? "");
             string newEntry = $"  {{\n" +
                              $"    \"Version\": \"{version}\",\n" +
                              $"    \"Date\": \"{DateTime.Now:dd/MM/yyyy}\",\n" +
